@@ -30,7 +30,7 @@ namespace InvExport
         public const string Default = "(Inventor default)";
 
         /// <summary>What the user has chosen: role key -> (layer name, rgb), empty strings for the Inventor default.</summary>
-        public Dictionary<string, (string Layer, string Rgb)> Mapping { get; } = new Dictionary<string, (string, string)>();
+        public Dictionary<string, (string Layer, string Color)> Mapping { get; } = new Dictionary<string, (string, string)>();
 
         public string Version { get; }
         public bool Polyline { get; }

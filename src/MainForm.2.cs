@@ -118,7 +118,7 @@ public partial class MainForm : Form
         if (col == ColSel)
         {
             bool v = !rows.All(n => n.Ticked);
-            foreach (var n in rows) SetTick(n, v, apply: false);
+            foreach (var n in rows) SetTick(n, v, cascade: false);
             SyncSelected();
         }
         else
@@ -193,7 +193,7 @@ public partial class MainForm : Form
 
     void SetAll(bool v)
     {
-        foreach (var n in _nodeOf.Values.Where(n => n.InScope).ToList()) SetTick(n, v, apply: false);
+        foreach (var n in _nodeOf.Values.Where(n => n.InScope).ToList()) SetTick(n, v, cascade: false);
         SyncSelected();
         UpdateCounts();
     }

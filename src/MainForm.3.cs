@@ -231,7 +231,7 @@ public partial class MainForm : Form
             _stMsg.Text = "Export cancelled — files were not saved.";
             return false;
         }
-        foreach (var item in pending.OrderBy(t => Ord(t.Doc)))
+        foreach (var item in pending.OrderBy(t => DocTypeOrder(t.Doc)))
         {
             var doc = item.Doc;
             string name = string.IsNullOrEmpty(doc.FullFileName)

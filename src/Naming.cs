@@ -25,7 +25,7 @@ public static class Naming
         var parts = Expand(template, r).Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries)
             .Select(Clean).Where(p => p != "").ToArray();
         if (parts.Length == 0) return Clean(r.MemberName != "" ? r.MemberName : r.FileNameNoExt);
-        return string.Join("\\", parts);
+        return string.Join(Path.DirectorySeparatorChar.ToString(), parts);
     }
 
     // [ ... ] removes the whole block if any token inside it is empty.

@@ -4,6 +4,7 @@ using Application = Inventor.Application;
 using File = System.IO.File;
 using Path = System.IO.Path;
 using Point = System.Drawing.Point;
+using TextBox = System.Windows.Forms.TextBox;
 using View = System.Windows.Forms.View;
 
 namespace InvExport;

@@ -4,6 +4,8 @@ using System.Globalization;
 using System.IO;
 using System.Security;
 using Inventor;
+using Point = Inventor.Point;
+using TextBox = Inventor.TextBox;
 
 namespace InvExport
 {

@@ -414,6 +414,20 @@ public partial class MainForm : Form
         UpdateCounts();
     }
 
+    // The Show box (0 all, 1 sheet metal, 2 other parts, 3 assemblies) and the search text, matched without case against the visible cells.
+    bool MatchesFilter(DataGridViewRow row, PartRow r, string text, int mode)
+    {
+        bool kind = mode switch
+        {
+            1 => r.IsSheetMetal,
+            2 => r.Kind != RowKind.Assembly && !r.IsSheetMetal,
+            3 => r.Kind == RowKind.Assembly,
+            _ => true,
+        };
+        return kind && (text == "" || row.Cells.Cast<DataGridViewCell>().Any(c => c.OwningColumn.Visible
+            && (Convert.ToString(c.Value) ?? "").IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0));
+    }
+
     List<PartRow> TickedRows() =>
         _nodeOf.Values.Where(n => n.Ticked && n.InScope && !n.Row.StructureOnly)
                       .Select(n => n.Row).Distinct().ToList();

@@ -65,7 +65,7 @@ public static class TokenCatalog
 
     var skip = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
       { "Part Number", "Description", "Revision Number", "Material", "Thickness", "Part Icon", "Thumbnail" };
-    var builtins = data != null && data.BuiltinProps.Count > 0 ? data.BuiltinProps : CommonBuiltins;
+    IEnumerable<string> builtins = data != null && data.BuiltinProps.Count > 0 ? data.BuiltinProps : CommonBuiltins;
     foreach (var p in builtins.Where(p => !skip.Contains(p) && !p.StartsWith("_")).OrderBy(p => p))
       list.Add(new TokenInfo { Token = "Prop:" + p, Group = "iProperties", Hint = "Built-in iProperty" });
 

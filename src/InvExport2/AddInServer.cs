@@ -18,6 +18,31 @@ public class AddInServer : ApplicationAddInServer
     private ButtonDefinition _button = null!;
     private MainForm? _form;
 
+    // ---- Inventor loads / unloads the add-in -------------------------
+
+    public void Activate(ApplicationAddInSite addInSiteObject, bool firstTime)
+    {
+        App = addInSiteObject.Application;
+        object? small = null, large = null;
+        try { small = PictureConverter.ToPicture(MakeIcon(16)); large = PictureConverter.ToPicture(MakeIcon(32)); }
+        catch (NotImplementedException) { }   // Mono has no COM pictures: the button goes without icons
+        _button = App.CommandManager.ControlDefinitions.AddButtonDefinition("Export Expert Tool", ButtonId,
+            CommandTypesEnum.kNonShapeEditCmdType, ClientId, "Export PDF, DXF / DWG, STEP and a parts list",
+            "Export Expert Tool: list every file of the active document and export them in one go", small, large);
+        _button.OnExecute += OnButton;
+        _button.OnHelp += OnButtonHelp;
+        foreach (var ribbon in new[] { "Part", "Assembly", "Drawing", "ZeroDoc" })
+            AddToRibbon(ribbon, "id_TabTools");
+    }
+
+    public void Deactivate()
+    {
+        try { _form?.Close(); } catch { }
+        _form = null;
+        _button = null!;
+        App = null!;
+    }
+
     // ---- Ribbon ----------------------------------------------------
 
     private void AddToRibbon(string ribbonName, string tabId)

@@ -1,4 +1,4 @@
-global using Inventor;
+using Inventor;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using IOPath = System.IO.Path;

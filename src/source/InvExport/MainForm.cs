@@ -16,7 +16,7 @@ namespace InvExport
         private bool _busy;
         private bool _cancel;
         private bool _loading;
-        private List<(PartRow row, string field, string value, string why)> _lastProblems = new List<(PartRow row, string field, string value, string why)>();
+        private List<(PartRow r, string what, string why, string fix)> _lastProblems = new List<(PartRow r, string what, string why, string fix)>();
 
         // ── toolbar
         private readonly ToolTip _tt = new ToolTip { AutoPopDelay = 15000, InitialDelay = 400 };
