@@ -206,9 +206,9 @@ public partial class MainForm : Form
             _data = Collector.Collect(_app, doc, _s);
             if (_data.Rows.Count == 0)
             {
-                ClearTable();
                 ShowOverlay("Nothing to show", _data.Warnings.FirstOrDefault() ?? "This document contains no parts.",
                     "Refresh", LoadActiveDocument);
+                ClearTable();
                 return;
             }
 

@@ -1,6 +1,9 @@
 using System.Reflection;
 using InvExport;
 
+// Windows Forms under Mono draws text from one thread only, and the tests share Application.OpenForms.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace InvExport.Tests;
 
 // What every test shares: a private application-data folder, model files in a temp folder,
