@@ -26,7 +26,7 @@ public partial class MainForm : Form
                 ren.SetProperty(r, "Part Number", dlg.NewPartNumber);
                 done.Add("Part number → " + dlg.NewPartNumber);
             }
-            if (!string.Equals(dlg.NewFileName, r.FileNameNoExt, StringComparison.Ordinal))
+            if (!r.IsIPart && !string.Equals(dlg.NewFileName, r.FileNameNoExt, StringComparison.Ordinal))
                 done.AddRange(ren.RenameFile(r, dlg.NewFileName, dlg.RenameDrawing, dlg.DeleteOld));
             else if (done.Count > 0)
                 try { _app.Documents.ItemByName[r.ModelPath].Save2(); done.Add("saved " + System.IO.Path.GetFileName(r.ModelPath)); } catch { }
