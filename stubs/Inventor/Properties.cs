@@ -19,7 +19,7 @@ public class PropertySets
     internal PropertySets(Document doc) => _doc = doc;
 
     public PropertySet this[string Name] =>
-        Standard.ContainsKey(Name) || Json.Obj(Json.Obj(_doc.Data, "PropertySets") ?? new JsonObject(), Name) != null
+        Standard.ContainsKey(Name) || PropertySet.Stored(_doc, Name, false) != null
             ? new PropertySet(_doc, Name)
             : throw Err.Fail("No property set named \"" + Name + "\".");
 }

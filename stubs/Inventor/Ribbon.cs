@@ -32,7 +32,7 @@ public class ControlDefinitions
     public ButtonDefinition this[string InternalName] =>
         _byName.TryGetValue(InternalName, out var b) ? b : throw Err.Fail("No control definition named " + InternalName + ".");
 
-    /// <summary>Fails when the internal name is taken, as in Inventor.</summary>
+    /// <summary>Fails when another client took the internal name, as in Inventor.</summary>
     public ButtonDefinition AddButtonDefinition(string DisplayName, string InternalName, CommandTypesEnum Classification,
         object ClientId, string DescriptionText, string ToolTipText, object StandardIcon = null, object LargeIcon = null,
         ButtonDisplayEnum ButtonDisplay = ButtonDisplayEnum.kDisplayTextInLearningMode)
