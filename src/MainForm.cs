@@ -83,6 +83,7 @@ namespace InvExport
             // Checkbox toggles take effect straight away.
             _grid.CurrentCellDirtyStateChanged += (_, _) =>
             { if (_grid.IsCurrentCellDirty) _grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };
+            _grid.CellContentClick += (_, _) => { if (_grid.CurrentCell is DataGridViewCheckBoxCell) _grid.EndEdit(); };   // Mono raises no dirty state for a click
             _grid.CellValueChanged += Grid_CellValueChanged;
             _grid.CellPainting += Grid_CellPainting;
             _grid.SelectionChanged += (_, _) => ShowDetails(CurrentRow());

@@ -298,8 +298,11 @@ public partial class MainForm : Form
         {
             DataGridViewColumn col = AddText("ip:" + c, c, 95, DataGridViewContentAlignment.MiddleLeft);
             col.DefaultCellStyle.ForeColor = Ui.IPartText;
+            col.ReadOnly = false;   // the cells decide (FillRowCells); Mono lets no cell of a read-only column edit
             col.HeaderCell.ToolTipText = "iPart table column — usable as {Param:" + c + "}";
         }
+
+        _grid.Columns[ColPN].ReadOnly = _grid.Columns[ColDesc].ReadOnly = _grid.Columns[ColQty].ReadOnly = false;
 
         // Assembly-member column only when needed
         bool multiAssy = _data.Rows.Any(r => r.MemberName != "");

@@ -4,14 +4,14 @@ namespace InvExport.Tests;
 
 public class EditTests
 {
-    // Types a value into a cell of the row showing this file and ends the edit, as the grid does.
+    static DataGridViewCell Cell(MainForm form, string file, string column, int nth = 0) =>
+        Priv.Get<DataGridView>(form, "_grid").Rows.Cast<DataGridViewRow>().Where(g => g.Tag is PartRow r && r.FileNameNoExt == file).ElementAt(nth).Cells[column];
+
+    // Types a value into a cell of the row showing this file, as the user does.
     static DataGridViewCell Edit(MainForm form, string file, string column, string value, int nth = 0)
     {
-        var grid = Priv.Get<DataGridView>(form, "_grid");
-        var row = grid.Rows.Cast<DataGridViewRow>().Where(g => g.Tag is PartRow r && r.FileNameNoExt == file).ElementAt(nth);
-        var cell = row.Cells[column];
-        cell.Value = value;
-        Priv.Call(form, "Grid_CellEndEdit", null, new DataGridViewCellEventArgs(cell.ColumnIndex, row.Index));
+        var cell = Cell(form, file, column, nth);
+        TestEnv.Type(cell, value);
         return cell;
     }
 
@@ -82,7 +82,7 @@ public class EditTests
     }
 
     [Fact]
-    public void IPartTableCells_AndTheMemberPartNumber_AreWrittenToTheFactoryTable_AndSavedWithSaveAll()
+    public void IPartTableCells_AskForPro_AndTheMemberPartNumber_IsWrittenToTheFactoryTable_AndSavedWithSaveAll()
     {
         var dir = TestEnv.Samples();
         string washer = Path.Combine(dir, "Washer.ipt");
@@ -90,12 +90,16 @@ public class EditTests
         var form = TestEnv.Window(app, new Settings { TreeView = false });
         var table = ((Inventor.PartDocument)app.Documents.get_ItemByName(washer)).ComponentDefinition.iPartFactory.TableRows[2];
 
-        var thk = Edit(form, "Washer", "ip:Thickness [mm]", "3 mm", nth: 1);       // row 2 = W-8
+        var thk = Cell(form, "Washer", "ip:Thickness [mm]", nth: 1);             // row 2 = W-8
+        thk.DataGridView.CurrentCell = thk;
+        using (var gate = new User(User.Cancel))
+        {
+            Assert.False(thk.DataGridView.BeginEdit(true));                        // Lite: the table cell stays as it is
+            Assert.Contains(gate.Said, s => s.Contains("Working with iPart members is a Pro feature"));
+        }
         var pn = Edit(form, "Washer", "PartNumber", "WS-08X", nth: 1);
-        Assert.Equal("3 mm", table["Thickness [mm]"].Value);
         Assert.Equal("WS-08X", table["Part Number"].Value);                       // the table column, not the factory iProperty
         Assert.Equal("WS", Pn(app, washer));
-        Assert.True(thk.Style.Font?.Italic);
         Assert.True(pn.Style.Font?.Italic);
 
         // a column that is not in the table is refused
@@ -105,9 +109,7 @@ public class EditTests
 
         using (var user = new User(f => User.Click(f, "Save all")))
             CtrlS(form);
-        var saved = File.ReadAllText(washer);
-        Assert.Contains("3 mm", saved);
-        Assert.Contains("WS-08X", saved);
+        Assert.Contains("WS-08X", File.ReadAllText(washer));
         form.Close();
     }
 }

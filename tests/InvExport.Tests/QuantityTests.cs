@@ -18,13 +18,8 @@ public class QuantityTests
         return (g, nodes[g]);
     }
 
-    // Types a quantity into the row's Qty cell and ends the edit, as the grid does.
-    static void Type(MainForm form, string file, string value)
-    {
-        var (g, n) = At(form, file);
-        g.Cells["Qty"].Value = value;
-        Priv.Call(form, "EndEditQty", g, n);
-    }
+    // Types a quantity into the row's Qty cell, as the user does.
+    static void Type(MainForm form, string file, string value) => TestEnv.Type(At(form, file).Row.Cells["Qty"], value);
 
     [Fact]
     public void EditedQuantities_AreRememberedForTheDocumentAndRestoredOnTheNextLoad()
@@ -64,12 +59,12 @@ public class QuantityTests
         Assert.Null(Part(form, "Shaft").QtyOverride);
         Assert.Equal(new[] { Part(form, "Bracket").ModelPath }, QtyStore.Load(frame).Flat.Keys);
 
-        using (var user = new User(f => User.Click(f, "OK")))
-        {
+        // Windows says "Quantity must be a whole number"; Mono refuses it earlier (a DataError keeps the edit open)
+        using (new User(f => User.Click(f, "OK")))
             Type(form, "Cover", "two");
-            Assert.Contains(user.Said, t => t.Contains("Quantity must be a whole number"));
-        }
+        Priv.Get<DataGridView>(form, "_grid").CancelEdit();
         Assert.Equal(1, At(form, "Cover").Row.Cells["Qty"].Value);
+        Assert.Null(Part(form, "Cover").QtyOverride);
 
         Sets(form).Value = 3;
         Assert.Equal(7, Part(form, "Bracket").TotalQty);                       // an override is the total, sets included

@@ -79,6 +79,17 @@ public static class TestEnv
         form.LoadActiveDocument();
         return form;
     }
+
+    // Types into a cell as the user does: the cell made current and its edit started (as a
+    // double-click or a keystroke starts it), the text typed into the edit box, the edit ended.
+    public static bool Type(DataGridViewCell cell, string value)
+    {
+        var grid = cell.DataGridView!;
+        grid.CurrentCell = cell;
+        Assert.True(grid.BeginEdit(true), "the cell can't be edited");
+        grid.EditingControl!.Text = value;
+        return grid.EndEdit();
+    }
 }
 
 // The add-in's private members, as the window's own handlers reach them.

@@ -185,9 +185,10 @@ namespace InvExport
             };
 
             _job = new ToolStripTextBox { Width = 110, ToolTipText = "Job number — use {Job} in file names" };
+            _job.TextBox.MinimumSize = new Size(110, 0);   // Mono lays a ToolStripTextBox out 0 px wide
             _job.TextChanged += delegate { Naming.Job = _job.Text.Trim(); };
 
-            _mult = new NumericUpDown { Minimum = 1, Maximum = 9999, Width = 60, Value = 1 };
+            _mult = new NumericUpDown { Minimum = 1, Maximum = 9999, Width = 60, MinimumSize = new Size(60, 0), Value = 1 };
             _mult.ValueChanged += delegate
             {
                 UpdateMultiplier();
@@ -252,6 +253,7 @@ namespace InvExport
 
             _show.Width = 130;
             _search.Width = 160;
+            _search.TextBox.MinimumSize = new Size(160, 0);
 
             _btnTree = new ToolStripButton("Tree", Ui.Glyph("\uE8B9", Ui.TextMain, 16))
             {
