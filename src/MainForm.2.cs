@@ -222,7 +222,7 @@ public partial class MainForm : Form
         if (r.IsIPart) Row("Factory", Path.GetFileName(r.FactoryPath) + (r.FactoryRowIndex > 0 ? $"  (row {r.FactoryRowIndex})" : ""));
         Row(ColMat, r.Get(ColMat));
         Row("Thickness", r.ThicknessText);
-        Row("Flat size", r.FlatSize ?? (r.IsSheetMetal && r.HasFlat == false ? "no flat pattern yet" : ""),
+        Row("Flat size", r.FlatSize is { Length: > 0 } fs ? fs : (r.IsSheetMetal && r.HasFlat == false ? "no flat pattern yet" : ""),
             r.IsSheetMetal && r.HasFlat == false ? Ui.Warn : null);
         Row(ColQty, r.Mult > 1 ? $"{r.Qty} × {r.Mult} = {r.TotalQty}" : r.Qty.ToString());
         Row("Drawing", r.CanPdf ? Path.GetFileName(r.DrawingPath) : "not found", r.CanPdf ? null : Ui.TextMuted);

@@ -302,6 +302,7 @@ public partial class MainForm : Form
         if (n == null || n.Children.Count == 0) return;
         n.Expanded = expand ?? !n.Expanded;
         ApplyFilter();
+        if (n.Grid is DataGridViewRow gr && gr.Visible) { _grid.ClearSelection(); gr.Selected = true; _grid.CurrentCell = gr.Cells[ColFile]; }
         _grid.InvalidateColumn(_grid.Columns[ColFile].Index);
     }
 

@@ -71,6 +71,7 @@ internal class NameBuilderDialog : Form
         var cardR = Ui.CardPanel("Properties", out var innerR);
         _search.Dock = DockStyle.Top;
         _search.TextChanged += (_, _) => FillRight();
+        _search.PreviewKeyDown += (_, e) => e.IsInputKey |= e.KeyCode == Keys.Enter;   // past the AcceptButton to KeyDown
         _search.KeyDown += (_, e) =>
         {
             if (e.KeyCode == Keys.Enter) { AddSelected(); e.SuppressKeyPress = true; }
@@ -80,6 +81,7 @@ internal class NameBuilderDialog : Form
         _right.DrawMode = DrawMode.OwnerDrawFixed; _right.ItemHeight = 24;
         _right.DrawItem += DrawRight;
         _right.DoubleClick += (_, _) => AddSelected();
+        _right.PreviewKeyDown += (_, e) => e.IsInputKey |= e.KeyCode == Keys.Enter;
         _right.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { AddSelected(); e.SuppressKeyPress = true; } };
         innerR.Controls.Add(_right);
         innerR.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 6 });

@@ -31,6 +31,7 @@ internal sealed class TokenAssist
     box.KeyUp += (_, e) => { if (e.KeyCode is Keys.Left or Keys.Right or Keys.Home or Keys.End) Update(); };
     box.MouseUp += (_, _) => Update();
     box.KeyDown += KeyDown;
+    box.PreviewKeyDown += (_, e) => { if (_list.Visible && e.KeyCode is Keys.Enter or Keys.Tab or Keys.Escape) e.IsInputKey = true; };
     box.Leave += (_, _) => box.BeginInvoke(new Action(() => { if (!_list.Focused) Hide(); }));
     box.HandleCreated += (_, _) => Attach();
     if (box.IsHandleCreated) Attach();

@@ -314,9 +314,9 @@ public class SettingsForm : Form
             PaintColor(_layers.Rows[i].Cells["color"], l.Color);
         }
         // left click picks a colour, right click resets it to the default
-        _layers.CellClick += (_, e) =>
+        _layers.CellMouseClick += (_, e) =>
         {
-            if (e.RowIndex < 0 || _layers.Columns[e.ColumnIndex].Name != "color") return;
+            if (e.Button != MouseButtons.Left || e.RowIndex < 0 || _layers.Columns[e.ColumnIndex].Name != "color") return;
             var row = _layers.Rows[e.RowIndex];
             string? c = PickColor((string?)row.Tag);
             if (c != null) { row.Tag = c; PaintColor(row.Cells["color"], c); }

@@ -48,6 +48,7 @@ public class TableTests
         var hinge = form.Data.Root.Children.First(n => n.Row.FileNameNoExt == "Hinge");
         Priv.Call(form, "ToggleExpand", hinge, null);
         Assert.Equal("Frame Bracket Cover Shaft Tube Plate Hinge Bracket HingePin W-8", Shown(form));
+        Assert.Same(hinge.Grid, grid.CurrentRow);                              // still current: the next ← / → acts on it
         Priv.Call(form, "ExpandAll", false, int.MaxValue);
         Assert.False(hinge.Expanded);
 
