@@ -206,8 +206,9 @@ internal sealed class TokenAssist
     var end = pos;
     if (end < text.Length && text[end] == '}') end++;   // do not duplicate the closing brace
     var token = "{" + t.Token + "}";
+    var caret = _start + token.Length;   // setting Text runs Update, which clears _start
     _box.Text = text.Substring(0, _start) + token + text.Substring(end);
-    _box.SelectionStart = _start + token.Length;
+    _box.SelectionStart = caret;
     Hide();
     _box.Focus();
   }
