@@ -82,13 +82,13 @@ public static class TestEnv
 
     // Types into a cell as the user does: the cell made current and its edit started (as a
     // double-click or a keystroke starts it), the text typed into the edit box, the edit ended.
-    public static bool Type(DataGridViewCell cell, string value)
+    public static void Type(DataGridViewCell cell, string value)
     {
         var grid = cell.DataGridView!;
         grid.CurrentCell = cell;
         Assert.True(grid.BeginEdit(true), "the cell can't be edited");
         grid.EditingControl!.Text = value;
-        return grid.EndEdit();
+        grid.EndEdit();
     }
 }
 
