@@ -466,7 +466,7 @@ public partial class MainForm : Form
             new Renamer(_app).SetProperty(r, prop, val);
             // just the cell shows it — which also keeps it distinct from
             // the red "can't export" background
-            gr.Cells[e.ColumnIndex].Style.Font = new Font(Ui.Body, FontStyle.Italic);
+            gr.Cells[e.ColumnIndex].Style.Font = EditedFont;
             gr.Cells[e.ColumnIndex].Style.ForeColor = Ui.Accent;
             gr.Cells[e.ColumnIndex].ToolTipText = "Changed — not saved yet (Save all / Ctrl+S, or it is saved before export)";
             _stMsg.Text = prop + " changed for " + Path.GetFileName(r.ModelPath) + " — press Save all (Ctrl+S) to keep it.";
@@ -493,7 +493,7 @@ public partial class MainForm : Form
             { r.MemberName = val; gr.Cells[ColMember].Value = val; }
             if (heading.StartsWith("Part Number", StringComparison.OrdinalIgnoreCase))
             { r.Props["Part Number"] = val; gr.Cells[ColPN].Value = val; }
-            gr.Cells[colIndex].Style.Font = new Font(Ui.Body, FontStyle.Italic);
+            gr.Cells[colIndex].Style.Font = EditedFont;
             gr.Cells[colIndex].Style.ForeColor = Ui.Accent;
             gr.Cells[colIndex].ToolTipText = "Changed in the iPart table — not saved yet (Save all / Ctrl+S)";
             _stMsg.Text = $"iPart table: {heading} = {val} (row {r.FactoryRowIndex}) — press Save all (Ctrl+S) to keep it.";

@@ -62,7 +62,7 @@ class RenameDialog : Form
         form.Controls.Add(_sync);
 
         if (ip) { _dwg.Checked = false; _dwg.Visible = false; _del.Visible = false; }
-        _dwg.Checked = r.CanPdf;
+        _dwg.Checked = r.CanPdf && !ip;
         _dwg.Enabled = r.CanPdf;
         if (!r.CanPdf) _dwg.Text += " (no drawing found)";
         form.Controls.Add(new Label());

@@ -74,9 +74,11 @@ public partial class MainForm : Form
         MarkEdited(gr.Cells[ColQty], r.QtyOverride.HasValue);
     }
 
+    static readonly Font EditedFont = new(Ui.Body, FontStyle.Italic);   // one font for every changed cell
+
     static void MarkEdited(DataGridViewCell c, bool edited)
     {
-        c.Style.Font = edited ? new Font(Ui.Body, FontStyle.Italic) : null;
+        c.Style.Font = edited ? EditedFont : null;
         c.Style.ForeColor = edited ? Ui.Accent : Color.Empty;
     }
 
@@ -175,7 +177,7 @@ public partial class MainForm : Form
     {
         if (_busy) return;
         var rows = SelectedNodesDeep().Select(n => n.Row).Distinct()
-            .Where(r => col switch { ColPdf => r.CanPdf, ColStep => r.CanStep, _ => r.CanDxf })
+            .Where(r => col switch { ColPdf => r.CanPdf, ColStep => r.CanStep, ColFlat => r.CanFlat, _ => r.CanDxf })
             .ToList();
         foreach (var r in rows)
         {

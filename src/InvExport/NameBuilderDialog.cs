@@ -57,7 +57,9 @@ internal class NameBuilderDialog : Form
             var b = primary ? Ui.PrimaryButton(text, 96, 32) : Ui.SecondaryButton(text, 96);
             b.Height = 32; b.Margin = new Padding(0, 0, 0, 6);
             b.Click += (_, _) => a();
-            new ToolTip().SetToolTip(b, tip);
+            var tt = new ToolTip();
+            b.Disposed += (_, _) => tt.Dispose();   // goes with the dialog
+            tt.SetToolTip(b, tip);
             mid.Controls.Add(b); return b;
         }
         B("← Add", "Add the selected property to the name (or double-click it)", AddSelected, true);

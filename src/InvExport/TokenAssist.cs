@@ -176,6 +176,7 @@ internal sealed class TokenAssist
       var pos = _box.SelectionStart;
       _box.Text = _box.Text.Insert(pos, "{");
       _box.SelectionStart = pos + 1;
+      Update();   // setting Text ran it with the caret at the start
       e.SuppressKeyPress = true;
       return;
     }
@@ -203,8 +204,8 @@ internal sealed class TokenAssist
     if (_list.SelectedItem is not TokenInfo t || _start < 0) { Hide(); return; }
     var pos = _box.SelectionStart;
     var text = _box.Text;
-    var end = pos;
-    if (end < text.Length && text[end] == '}') end++;   // do not duplicate the closing brace
+    var close = text.IndexOf('}', pos);   // the rest of the token under the caret goes too, closing brace and all
+    var end = close >= 0 && text.IndexOf('{', pos, close - pos) < 0 ? close + 1 : pos;
     var token = "{" + t.Token + "}";
     var caret = _start + token.Length;   // setting Text runs Update, which clears _start
     _box.Text = text.Substring(0, _start) + token + text.Substring(end);

@@ -60,7 +60,7 @@ public class AddInServer : ApplicationAddInServer
 
     private void OnButtonHelp(NameValueMap context, out HandlingCodeEnum handlingCode)
     {
-        handlingCode = HandlingCodeEnum.kEventNotHandled;
+        handlingCode = HandlingCodeEnum.kEventHandled;
         HelpInfo.OpenHelp();
     }
 

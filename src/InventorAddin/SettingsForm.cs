@@ -236,7 +236,7 @@ public class SettingsForm : Form
         NameRow(t, "DXF / DWG (flat)", _dxf, _s.NameDxf, _s.FlatAsDwg ? ".dwg" : ".dxf");
         NameRow(t, "STEP", _step, _s.NameStep, ".stp");
         NameRow(t, "Flat STEP", _flat, _s.NameFlatStep, ".stp");
-        NameRow(t, "Parts list", _list, _s.NameList, ".xlsx");
+        NameRow(t, "Parts list", _list, _s.NameList, _s.ListAsCsv ? ".csv" : ".xlsx");
 
         Header(t, "Tokens");
         var tokens = new Label

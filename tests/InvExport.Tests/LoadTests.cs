@@ -143,7 +143,7 @@ public class LoadTests
         var models = Path.Combine(root, "models");
         var search = TestEnv.NewFolder();
         const string dwg = """{ "Drawing": { } }""";
-        var letters = "ABCDEFGH".Select(c => c.ToString()).ToList();
+        var letters = "ABCDEFGHI".Select(c => c.ToString()).ToList();
         foreach (var n in letters) TestEnv.Model(models, n + ".ipt", """{ "Units": "mm" }""");
         var top = TestEnv.Model(models, "Top.iam",
             "{ \"Occurrences\": [" + string.Join(",", letters.Select(n => $"{{ \"File\": \"{n}.ipt\" }}")) + "] }");
@@ -158,11 +158,14 @@ public class LoadTests
             (models, "F.dwg"), (models, "F.idw"),
             (search, "G.idw"),
             (models, "H.dwg"),
+            (Path.Combine(search, "locked"), "X.idw"), (Path.Combine(search, "deep", "deeper"), "I.idw"),
         })
             TestEnv.Model(dir, file, dwg);
         File.WriteAllText(Path.Combine(models, "G.dwg"), "AC1032 AutoCAD drawing");   // not an Inventor drawing
 
-        var data = Collect(top, new Settings { DrawingSearchFolders = search + " ; " + Path.Combine(root, "missing") });
+        CollectResult data = null!;   // a search folder holding a folder it can't read is still searched
+        TestEnv.Unreadable(Path.Combine(search, "locked"), () =>
+            data = Collect(top, new Settings { DrawingSearchFolders = search + " ; " + Path.Combine(root, "missing") }));
         string Found(string n) => Row(data, n + ".ipt").DrawingPath;
 
         Assert.Equal(Path.Combine(models, "A.idw"), Found("A"));
@@ -173,6 +176,7 @@ public class LoadTests
         Assert.Equal(Path.Combine(models, "F.idw"), Found("F"));
         Assert.Equal(Path.Combine(search, "G.idw"), Found("G"));
         Assert.Equal(Path.Combine(models, "H.dwg"), Found("H"));
+        Assert.Equal(Path.Combine(search, "deep", "deeper", "I.idw"), Found("I"));
         Assert.Equal("", Row(data, "Top.iam").DrawingPath);
     }
 

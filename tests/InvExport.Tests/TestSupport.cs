@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.InteropServices;
 using InvExport;
 
 // Windows Forms under Mono draws text from one thread only, and the tests share Application.OpenForms.
@@ -90,6 +91,27 @@ public static class TestEnv
         grid.EditingControl!.Text = value;
         grid.EndEdit();
     }
+
+    // Runs the action with a folder that it can't read, as root too: the folder gets mode 000 and this
+    // thread drops CAP_DAC_OVERRIDE and CAP_DAC_READ_SEARCH meanwhile (Linux keeps capabilities per thread).
+    public static void Unreadable(string folder, Action action)
+    {
+        var header = new CapHeader { Version = 0x20080522 };
+        var caps = new CapData[2];
+        capget(ref header, caps);
+        var effective = caps[0].Effective;
+        caps[0].Effective &= ~6u;
+        chmod(folder, 0);
+        capset(ref header, caps);
+        try { action(); }
+        finally { caps[0].Effective = effective; capset(ref header, caps); chmod(folder, 0x1ED); }
+    }
+
+    struct CapHeader { public uint Version; public int Pid; }
+    struct CapData { public uint Effective, Permitted, Inheritable; }
+    [DllImport("libc")] static extern int capget(ref CapHeader header, [Out] CapData[] caps);
+    [DllImport("libc")] static extern int capset(ref CapHeader header, CapData[] caps);
+    [DllImport("libc")] static extern int chmod(string path, uint mode);
 }
 
 // The add-in's private members, as the window's own handlers reach them.

@@ -15,17 +15,23 @@ internal class DrawingFinder
         foreach (var root in roots)
         {
             if (!Directory.Exists(root)) continue;
-            try
+            var dirs = new Queue<string>([root]);   // folder by folder, so one unreadable folder skips only itself
+            while (dirs.Count > 0)
             {
-                foreach (var f in Directory.EnumerateFiles(root, "*.*", SearchOption.AllDirectories))
+                var dir = dirs.Dequeue();
+                try
                 {
-                    var ext = IOPath.GetExtension(f).ToLowerInvariant();
-                    if (ext != ".idw" && ext != ".dwg") continue;
-                    var key = IOPath.GetFileNameWithoutExtension(f);
-                    if (!_index.ContainsKey(key) || ext == ".idw") _index[key] = f;   // prefer idw
+                    foreach (var sub in Directory.EnumerateDirectories(dir)) dirs.Enqueue(sub);
+                    foreach (var f in Directory.EnumerateFiles(dir))
+                    {
+                        var ext = IOPath.GetExtension(f).ToLowerInvariant();
+                        if (ext != ".idw" && ext != ".dwg") continue;
+                        var key = IOPath.GetFileNameWithoutExtension(f);
+                        if (!_index.ContainsKey(key) || ext == ".idw") _index[key] = f;   // prefer idw
+                    }
                 }
+                catch { /* skip unreadable dir */ }
             }
-            catch { /* skip unreadable dir */ }
         }
     }
 

@@ -164,8 +164,9 @@ public class Settings
         {
             if (File.Exists(FilePath))
             {
-                var s = JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath)) ?? new Settings();
-                if (s.SettingsVersion < 2)
+                var json = File.ReadAllText(FilePath);
+                var s = JsonSerializer.Deserialize<Settings>(json) ?? new Settings();
+                if (s.SettingsVersion < 2 || !json.Contains("\"SettingsVersion\""))   // the oldest files have no version
                 {
                     s.NameDxf = Fix(s.NameDxf); s.NameFlatStep = Fix(s.NameFlatStep);
                     s.NamePdf = Fix(s.NamePdf); s.NameStep = Fix(s.NameStep); s.DxfTextTemplate = Fix(s.DxfTextTemplate);
