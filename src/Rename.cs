@@ -61,9 +61,9 @@ class RenameDialog : Form
         form.Controls.Add(new Label());   // empty cell under the file name
         form.Controls.Add(_sync);
 
-        if (ip) { _dwg.Checked = false; _dwg.Visible = false; _del.Visible = false; }
-        _dwg.Checked = r.CanPdf && !ip;
+        _dwg.Checked = r.CanPdf;
         _dwg.Enabled = r.CanPdf;
+        if (ip) { _dwg.Checked = false; _dwg.Visible = false; _del.Visible = false; }
         if (!r.CanPdf) _dwg.Text += " (no drawing found)";
         form.Controls.Add(new Label());
         form.Controls.Add(_dwg);
