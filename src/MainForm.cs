@@ -1,308 +1,392 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Linq;
+using System.IO;
+using System.Security.Cryptography;
 using System.Windows.Forms;
+using Inventor;
 
 namespace InvExport
 {
     public partial class MainForm : Form
     {
-        private void BuildCentre()
+        private readonly Inventor.Application _app;
+        private Settings _s;
+        private CollectResult _data;
+        private bool _busy;
+        private bool _cancel;
+        private bool _loading;
+        private List<(PartRow r, string what, string why, string fix)> _lastProblems = new List<(PartRow r, string what, string why, string fix)>();
+
+        // ── toolbar
+        private readonly ToolTip _tt = new ToolTip { AutoPopDelay = 15000, InitialDelay = 400 };
+        private readonly ToolStrip _bar = new ToolStrip();
+        private ToolStripComboBox _show;
+        private ToolStripTextBox _job;
+        private ToolStripTextBox _search;
+        private NumericUpDown _mult;
+        private ToolStripButton _btnDetails;
+
+        // ── centre
+        private readonly SplitContainer _split = new SplitContainer();
+        private readonly DataGridView _grid = new DataGridView();
+        private readonly Panel _overlay = new Panel();
+        private readonly Label _ovTitle = new Label();
+        private readonly Label _ovText = new Label();
+        private readonly Button _ovButton;
+        private Action _ovAction;
+
+        // ── detail panel
+        private readonly PictureBox _thumb = new PictureBox();
+        private readonly Label _dTitle = new Label();
+        private readonly Label _dDesc = new Label();
+        private readonly TableLayoutPanel _dTable = new TableLayoutPanel();
+        private Button _dOpenModel;
+        private Button _dOpenDwg;
+        private Button _dExplorer;
+
+        // ── bottom panel
+        private readonly RadioButton _rbFolder = new RadioButton { Text = "Folder", AutoSize = true };
+        private readonly RadioButton _rbModel = new RadioButton { Text = "Next to each model file", AutoSize = true };
+        private readonly ComboBox _folder = new ComboBox { DropDownStyle = ComboBoxStyle.DropDown };
+        private readonly CheckBox _cbSub = new CheckBox { Text = "Sub folder", AutoSize = true };
+        private readonly System.Windows.Forms.TextBox _sub = new System.Windows.Forms.TextBox();
+        private readonly Label _destPreview = Ui.Muted("");
+        private readonly CheckBox _cbPdf = new CheckBox { Text = ColPdf, AutoSize = true };
+        private readonly CheckBox _cbDxf = new CheckBox { Text = ColDxf, AutoSize = true };
+        private readonly CheckBox _cbStep = new CheckBox { Text = ColStep, AutoSize = true };
+        private readonly CheckBox _cbFlat = new CheckBox { Text = "Flat STEP", AutoSize = true };
+        private readonly CheckBox _cbList = new CheckBox { Text = "Parts list", AutoSize = true };
+        private readonly LinkLabel _fmtSummary = new LinkLabel { AutoSize = true };
+        private ToolStripComboBox _preset;
+        private ToolStripMenuItem _miPresetUpdate;
+        private ToolStripMenuItem _miPresetDelete;
+        private readonly Button _btnExport;
+        private readonly Label _exportCount = Ui.Muted("");
+
+        // ── status bar
+        private readonly StatusStrip _status = new StatusStrip();
+        private readonly ToolStripStatusLabel _stCount = new ToolStripStatusLabel();
+        private readonly ToolStripStatusLabel _stMsg = new ToolStripStatusLabel { Spring = true, TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
+        private readonly ToolStripStatusLabel _stTime = new ToolStripStatusLabel();
+        private readonly ToolStripStatusLabel _stLicense = new ToolStripStatusLabel();
+        private readonly ToolStripProgressBar _stProgress = new ToolStripProgressBar { Visible = false, Width = 220 };
+
+        private const string ColSel = "Sel", ColType = "Type", ColFile = "File", ColMember = "Member";
+        private const string ColPN = "PartNumber", ColRev = "Rev", ColDesc = "Description", ColMat = "Material";
+        private const string ColThk = "Thk", ColSize = "Size", ColFlatOk = "FlatOk", ColQty = "Qty", ColDwg = "Dwg", ColPdf = "PDF", ColDxf = "DXF", ColBend = "Bend", ColStep = "STEP", ColFlat = "FLAT", ColStatus = "Status";
+        public static Action<MainForm> ReopenRequested;
+        private Panel _bottomHost;
+        private readonly List<TreeNode> _allNodes = new List<TreeNode>();
+        private string _sortCol;
+        private bool _sortAsc = true;
+        private readonly Dictionary<DataGridViewRow, TreeNode> _nodeOf = new Dictionary<DataGridViewRow, TreeNode>();
+        private readonly Dictionary<PartRow, List<TreeNode>> _nodesOf = new Dictionary<PartRow, List<TreeNode>>();
+        private bool _suppress;
+        private ToolStripButton _btnTree;
+
+        public MainForm(Inventor.Application app, CollectResult preload = null)
         {
-            _split.Dock = DockStyle.Fill;
-            _split.FixedPanel = FixedPanel.Panel2;
-            _split.SplitterWidth = 6;
-            _split.BackColor = Ui.Surface;
-            _split.Panel1.Padding = new Padding(8, 8, 0, 0);
-            _split.Panel2.Padding = new Padding(0, 8, 8, 0);
+            _app = app;
+            _s = Settings.Load();
 
-            // ---- Grid ----
-            _grid.Dock = DockStyle.Fill;
-            _grid.AllowUserToAddRows = false;
-            _grid.AllowUserToDeleteRows = false;
-            _grid.AllowUserToResizeRows = false;
-            _grid.AllowUserToOrderColumns = true;
-            _grid.RowHeadersVisible = false;
-            _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-            _grid.BackgroundColor = Ui.Card;
-            _grid.BorderStyle = BorderStyle.None;
-            _grid.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
-            _grid.GridColor = Ui.GridLine;
-            _grid.EnableHeadersVisualStyles = false;
-            _grid.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.Single;
-            _grid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle
+            Text = "Export Expert Tool";
+            Font = Ui.Body;
+            BackColor = Ui.Surface;
+            MinimumSize = new Size(1080, 640);
+            StartPosition = FormStartPosition.Manual;
+            ShowInTaskbar = false;      // never a second taskbar button
+            KeyPreview = true;
+            Icon = MakeFormIcon();
+
+            _ovButton = Ui.PrimaryButton("", 200, 36);
+            _btnExport = Ui.PrimaryButton("Export", 176, 46);
+
+            BuildToolbar();
+            BuildCentre();
+            BuildBottom();
+            BuildStatus();
+
+            Controls.Add(_split);
+            Controls.Add(_bottomHost);
+            Controls.Add(_bar);
+            Controls.Add(_status);
+
+            ApplySettingsToUi();
+            RestoreWindow();
+            Ui.ApplyTheme(this);
+            Ui.ThemeGrid(_grid);
+            _overlay.BackColor = Ui.Card;
+            _ovTitle.ForeColor = Ui.TextMain;
+
+            Shown += delegate
             {
-                BackColor = Ui.Header, ForeColor = Ui.TextMuted, Font = Ui.BodyBold,
-                SelectionBackColor = Ui.Header, Padding = new Padding(2, 0, 2, 0),
+                try { _split.Panel2MinSize = 240; _split.SplitterDistance = Math.Max(400, _split.Width - 300); } catch { }
+                _split.Panel2Collapsed = !_s.ShowDetails;
             };
-            _grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
-            _grid.ColumnHeadersHeight = 32;
-            _grid.RowTemplate.Height = 26;
-            _grid.DefaultCellStyle = new DataGridViewCellStyle
+            FormClosing += OnClosingForm;
+            Deactivate += delegate { if (!_busy && !_loading) { UiToSettings(); _s.Save(); } };
+
+            if (preload != null && preload.Rows.Count > 0)
             {
-                Font = Ui.Body, ForeColor = Ui.TextMain, BackColor = Ui.Card,
-                SelectionBackColor = Ui.AccentLight, SelectionForeColor = Ui.TextMain,
-                Padding = new Padding(4, 0, 4, 0),
+                // The very first open already takes whatever the document holds, no Refresh press.
+                _data = preload;
+                _qty = QtyStore.Load(_data.Rows[0].ModelPath);
+                FillGrid();
+                HideOverlay();
+                Text = "Export Expert Tool — " + _data.RootName;
+            }
+            else
+            {
+                ShowOverlay("Open a part or assembly", "Then press Refresh (F5). Drawings work too — their model is used.", "Refresh", () => LoadActiveDocument());
+            }
+        }
+
+        /// <summary>What was collected, or null before the first Refresh.</summary>
+        public CollectResult Data => _data;
+        /// <summary>Whether a table with at least one row is loaded.</summary>
+        public bool HasData => _data != null && _data.Rows.Count > 0;
+
+        private void SetTheme(int theme)
+        {
+            if (_busy || _s.Theme == theme) return;
+            UiToSettings();
+            _s.Theme = theme;
+            _s.Save();
+            ReopenRequested?.Invoke(this);
+        }
+
+        private void BuildToolbar()
+        {
+            _bar.GripStyle = ToolStripGripStyle.Hidden;
+            _bar.Padding = new Padding(8, 4, 8, 4);
+            _bar.BackColor = Ui.Card;
+            _bar.RenderMode = ToolStripRenderMode.System;
+            _bar.ImageScalingSize = new Size(16, 16);
+
+            var refresh = new ToolStripButton("Refresh", Ui.Glyph("\uE72C", Ui.Accent, 16))
+            {
+                ToolTipText = "Reload the table from the active Inventor document (F5)"
             };
-            _grid.AlternatingRowsDefaultCellStyle = new DataGridViewCellStyle { BackColor = Ui.AltRow };
-            _grid.EditMode = DataGridViewEditMode.EditOnKeystrokeOrF2;
-            _grid.ShowCellToolTips = true;
-            // Double buffering (hides grid flicker while scrolling).
-            typeof(DataGridView).GetProperty("DoubleBuffered", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                ?.SetValue(_grid, true);
+            refresh.Click += delegate { LoadActiveDocument(); };
 
-            _grid.ColumnHeaderMouseClick += Grid_HeaderClick;
-
-            _grid.CellDoubleClick += Grid_DoubleClick;
-            _grid.CellClick += Grid_CellClick;
-            _grid.CellMouseClick += (_, e) =>
+            var settings = new ToolStripButton("Settings", Ui.Glyph("\uE713", Ui.TextMain, 16))
             {
-                // Small expand arrow at the start of the File column.
-                if (e.RowIndex >= 0 && e.Button == MouseButtons.Left &&
-                    _grid.Columns[e.ColumnIndex].Name == ColFile && TreeMode)
+                ToolTipText = "File naming, STEP / DXF / PDF options, drawing search folders"
+            };
+            settings.Click += delegate { OpenSettings(); };
+
+            _show = new ToolStripComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 150, ToolTipText = "Which rows to show" };
+            _show.Items.AddRange(new object[] { "All parts", "Sheet metal parts", "Parts (non sheet metal)", "Assemblies" });
+            _show.SelectedIndexChanged += delegate
+            {
+                _s.ShowFilter = _show.SelectedIndex;
+                ApplyFilter();
+            };
+
+            _job = new ToolStripTextBox { Width = 110, ToolTipText = "Job number — use {Job} in file names" };
+            _job.TextBox.MinimumSize = new Size(110, 0);   // Mono lays a ToolStripTextBox out 0 px wide
+            _job.TextChanged += delegate { Naming.Job = _job.Text.Trim(); };
+
+            _mult = new NumericUpDown { Minimum = 1, Maximum = 9999, Width = 60, MinimumSize = new Size(60, 0), Value = 1 };
+            _mult.ValueChanged += delegate
+            {
+                UpdateMultiplier();
+                if (!_loading && _qty != null)
                 {
-                    TreeNode n = NodeOf(_grid.Rows[e.RowIndex]);
-                    if (n != null && n.Children.Count > 0)
-                    {
-                        int x = Indent(n) - 4;
-                        if (e.X >= x && e.X <= x + 22) ToggleExpand(n, null);
-                    }
+                    _qty.Sets = (int)_mult.Value > 1 ? (int)_mult.Value : 0;
+                    _qty.Save();
                 }
             };
-            _grid.CellMouseDown += (_, e) =>
+            var sets = new ToolStripControlHost(_mult)
             {
-                // Right-click on a row outside the selection picks that row, so the
-                // context menu acts on what was clicked.
-                if (e.Button != MouseButtons.Right || e.RowIndex < 0) return;
-                var row = _grid.Rows[e.RowIndex];
-                if (!row.Selected) { _grid.ClearSelection(); row.Selected = true; }
-                try { _grid.CurrentCell = row.Cells[e.ColumnIndex >= 0 ? e.ColumnIndex : 0]; } catch { }
+                ToolTipText = "Number of sets: Qty column and {Qty} are multiplied by this"
             };
 
-            // Checkbox toggles take effect straight away.
-            _grid.CurrentCellDirtyStateChanged += (_, _) =>
-            { if (_grid.IsCurrentCellDirty) _grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };
-            _grid.CellContentClick += (_, _) => { if (_grid.CurrentCell is DataGridViewCheckBoxCell) _grid.EndEdit(); };   // Mono raises no dirty state for a click
-            _grid.CellValueChanged += Grid_CellValueChanged;
-            _grid.CellPainting += Grid_CellPainting;
-            _grid.SelectionChanged += (_, _) => ShowDetails(CurrentRow());
-            _grid.ContextMenuStrip = BuildContextMenu();
-            _grid.DataError += (_, e) => e.ThrowException = false;
-            _grid.CellBeginEdit += (_, e) =>
+            _search = new ToolStripTextBox { Width = 200, Alignment = ToolStripItemAlignment.Right, ToolTipText = "Search any column (Ctrl+F)" };
+            _search.TextBox.PlaceholderText = "Search…";
+            _search.TextChanged += delegate { ApplyFilter(); };
+
+            _btnDetails = new ToolStripButton("Details", Ui.Glyph("\uE8A0", Ui.TextMain, 16))
             {
-                if (_busy) { e.Cancel = true; return; }
-                if (e.RowIndex >= 0 && e.ColumnIndex >= 0 &&
-                    !License.IsPro && _grid.Columns[e.ColumnIndex].Name.StartsWith("ip:", StringComparison.Ordinal) &&
-                    !License.Require(this, Feature.IPart))
-                    e.Cancel = true;
+                CheckOnClick = true,
+                Alignment = ToolStripItemAlignment.Right,
+                ToolTipText = "Show / hide the preview panel"
             };
-            _grid.CellEndEdit += Grid_CellEndEdit;
-
-            // Empty state shown over the grid before a scan.
-            _overlay.BackColor = Ui.Card;
-            _overlay.Size = new Size(460, 170);
-            _ovTitle.Font = Ui.Title; _ovTitle.AutoSize = false; _ovTitle.TextAlign = ContentAlignment.MiddleCenter; _ovTitle.Bounds = new Rectangle(10, 14, 440, 30);
-            _ovText.ForeColor = Ui.TextMuted; _ovText.AutoSize = false; _ovText.TextAlign = ContentAlignment.TopCenter; _ovText.Bounds = new Rectangle(10, 48, 440, 50);
-            _ovButton.Bounds = new Rectangle(130, 108, 200, 36);
-            _ovButton.Click += (_, _) => _ovAction?.Invoke();
-            _overlay.Controls.AddRange(new Control[] { _ovTitle, _ovText, _ovButton });
-            _grid.Controls.Add(_overlay);
-            _grid.Resize += (_, _) => CenterOverlay();
-
-            var gridHost = new Panel { Dock = DockStyle.Fill, Padding = new Padding(1), BackColor = Ui.Border };
-            gridHost.Controls.Add(_grid);
-            _split.Panel1.Controls.Add(gridHost);
-
-            // ---- Preview panel (right) ----
-            BuildDetails();
-        }
-
-        private void BuildDetails()
-        {
-            var card = Ui.CardPanel("Preview", out var body);
-            body.AutoScroll = true;
-
-            // Preview image (stretched to the panel width, aspect kept).
-            _thumb.Dock = DockStyle.Top;
-            _thumb.Height = 150;
-            _thumb.SizeMode = PictureBoxSizeMode.Zoom;
-            _thumb.BackColor = Ui.Thumb;
-
-            _dTitle.Dock = DockStyle.Top; _dTitle.Font = Ui.Title; _dTitle.Height = 30; _dTitle.Padding = new Padding(0, 8, 0, 0);
-            _dTitle.AutoEllipsis = true;
-            _dDesc.Dock = DockStyle.Top; _dDesc.ForeColor = Ui.TextMuted; _dDesc.Height = 36;
-            _dDesc.AutoEllipsis = true;
-
-            _dTable.Dock = DockStyle.Top;
-            _dTable.AutoSize = true;
-            _dTable.ColumnCount = 2;
-            _dTable.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 84));
-            _dTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-
-            var acts = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 92, Padding = new Padding(0, 10, 0, 0) };
-            _dOpenModel = Ui.SecondaryButton("Open model");
-            _dOpenDwg = Ui.SecondaryButton("Open drawing");
-            _dExplorer = Ui.SecondaryButton("Show in folder", glyph: "\uE8B7");
-            _dOpenModel.Click += (_, _) => OpenInInventor(CurrentRow(), false);
-            _dOpenDwg.Click += (_, _) => OpenInInventor(CurrentRow(), true);
-            _dExplorer.Click += (_, _) => ShowInExplorer(CurrentRow());
-            acts.Controls.AddRange(new Control[] { _dOpenModel, _dOpenDwg, _dExplorer });
-
-            body.Controls.Add(acts);
-            body.Controls.Add(_dTable);
-            body.Controls.Add(_dDesc);
-            body.Controls.Add(_dTitle);
-            body.Controls.Add(_thumb);
-
-            card.Margin = new Padding(0);
-            _split.Panel2.Controls.Add(card);
-            ShowDetails(null);
-        }
-
-        private ContextMenuStrip BuildContextMenu()
-        {
-            ToolStripMenuItem OnOff(string text, string col)
+            _btnDetails.CheckedChanged += delegate
             {
-                var m = new ToolStripMenuItem(text);
-                m.DropDownItems.Add("On", null, (_, _) => BulkFormat(col, true));
-                m.DropDownItems.Add("Off", null, (_, _) => BulkFormat(col, false));
-                Ui.Theme(m.DropDown);
-                return m;
+                _split.Panel2Collapsed = !_btnDetails.Checked;
+                _s.ShowDetails = _btnDetails.Checked;
+            };
+
+            var saveAll = new ToolStripButton("Save all", Ui.Glyph("\uE74E", Ui.TextMain, 16))
+            {
+                ToolTipText = "Save every modified file in the table (after renaming / editing part numbers)"
+            };
+            saveAll.Click += delegate { SaveAllChanges(); };
+
+            _preset = new ToolStripComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 130, ToolTipText = "Saved export settings (formats, names, layers…)" };
+            _preset.SelectedIndexChanged += delegate
+            {
+                if (!_loading)
+                {
+                    int ix = _preset.SelectedIndex - 1;
+                    BeginInvoke(new Action(() => ApplyPreset(ix)));
+                }
+            };
+
+            var presetMenu = new ToolStripDropDownButton
+            {
+                DisplayStyle = ToolStripItemDisplayStyle.Image,
+                Image = Ui.Glyph("\uE712", Ui.TextMain, 16),
+                ToolTipText = "Manage presets"
+            };
+            presetMenu.DropDownItems.Add("Save current settings as new preset…", null, delegate { SavePresetAs(); });
+            _miPresetUpdate = new ToolStripMenuItem("Update preset with current settings", null, delegate { UpdatePreset(); });
+            _miPresetDelete = new ToolStripMenuItem("Delete preset", null, delegate { DeletePreset(); });
+            presetMenu.DropDownItems.Add(_miPresetUpdate);
+            presetMenu.DropDownItems.Add(_miPresetDelete);
+            presetMenu.DropDownOpening += delegate
+            {
+                _miPresetUpdate.Enabled = _miPresetDelete.Enabled = _preset.SelectedIndex > 0;
+            };
+
+            _show.Width = 130;
+            _search.Width = 160;
+            _search.TextBox.MinimumSize = new Size(160, 0);
+
+            _btnTree = new ToolStripButton("Tree", Ui.Glyph("\uE8B9", Ui.TextMain, 16))
+            {
+                CheckOnClick = true,
+                ToolTipText = "Assembly structure (collapsible) or flat list of files with total quantities"
+            };
+            _btnTree.CheckedChanged += delegate
+            {
+                if (_loading) return;
+                _s.TreeView = _btnTree.Checked;
+                if (_data != null) FillGrid();
+            };
+
+            var searchIcon = new ToolStripLabel(Ui.Glyph("\uE721", Ui.TextMuted, 16)) { Alignment = ToolStripItemAlignment.Right };
+
+            _bar.Items.AddRange(new ToolStripItem[]
+            {
+                refresh,
+                saveAll,
+                settings,
+                new ToolStripSeparator(),
+                new ToolStripLabel("Preset"),
+                _preset,
+                presetMenu,
+                new ToolStripSeparator(),
+                new ToolStripLabel("Show"),
+                _show,
+                _btnTree,
+                new ToolStripSeparator(),
+                new ToolStripLabel("Job"),
+                _job,
+                new ToolStripLabel("Sets ×"),
+                sets,
+                _btnDetails,
+                new ToolStripSeparator { Alignment = ToolStripItemAlignment.Right },
+                _search,
+                searchIcon,
+            });
+        }
+
+        private void FillPresetCombo()
+        {
+            _loading = true;
+            _preset.Items.Clear();
+            _preset.Items.Add("(none)");
+            foreach (var preset in _s.Presets)
+            {
+                _preset.Items.Add(preset.Name);
             }
-
-            var menu = Ui.Menu();
-            var hint = new ToolStripLabel("Selected rows (and everything inside selected assemblies)") { Font = Ui.Small, ForeColor = Ui.TextMuted };
-            menu.Items.Add(hint);
-            menu.Items.Add(OnOff(ColPdf, ColPdf));
-            menu.Items.Add(OnOff("DXF / DWG", ColDxf));
-            menu.Items.Add(OnOff("Bend lines", ColBend));
-            menu.Items.Add(OnOff(ColStep, ColStep));
-            menu.Items.Add(OnOff("Flat STEP", ColFlat));
-            menu.Items.Add("All formats off", null, (_, _) => BulkAllFormatsOff());
-            menu.Items.Add("Set quantity…", null, (_, _) => BulkQty());
-            menu.Items.Add("Reset quantity to the model", null,
-                (_, _) => ResetQty(_grid.SelectedRows.Cast<DataGridViewRow>().Select(NodeOf).Where(n => n != null).ToList()));
-            menu.Items.Add("Reset all quantities", null,
-                (_, _) => { if (_data != null) ResetQty(_nodeOf.Values.ToList()); });
-            menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add("Expand all", null, (_, _) => ExpandAll(true));
-            menu.Items.Add("Collapse all", null, (_, _) => ExpandAll(false));
-            menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add("Tick selected rows", null, (_, _) => SetSelected(true));
-            menu.Items.Add("Untick selected rows", null, (_, _) => SetSelected(false));
-            menu.Items.Add("Tick only selected rows", null, (_, _) => { SetAll(false); SetSelected(true); });
-            menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add("Open model", null, (_, _) => OpenInInventor(CurrentRow(), false));
-            menu.Items.Add("Open drawing", null, (_, _) => OpenInInventor(CurrentRow(), true));
-            menu.Items.Add("Choose drawing…", null, (_, _) => ChooseDrawing());
-            menu.Items.Add("Show in folder", Ui.Glyph("\uE8B7", Ui.TextMain), (_, _) => ShowInExplorer(CurrentRow()));
-            menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add("Rename part number / file…  (F2)", null, (_, _) => RenameCurrent());
-            menu.Items.Add("Rename files to part number (selected rows)…", null, (_, _) => RenameSelectedToPartNumber());
-            menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add("Preview file names", null, (_, _) => PreviewNames());
-            menu.Items.Add("Copy table to clipboard (Excel)", null, (_, _) => CopyTable());
-            return menu;
+            int current = _s.Presets.FindIndex(p => p.Name == _s.CurrentPreset);
+            _preset.SelectedIndex = current + 1;
+            _loading = false;
         }
 
-        private void BuildBottom()
+        private void ApplyPreset(int index)
         {
-            _bottomHost = new Panel { Dock = DockStyle.Bottom, Height = 166, Padding = new Padding(2, 4, 2, 2), BackColor = Ui.Surface };
-            var host = new TableLayoutPanel
+            UiToSettings();
+            if (index < 0)
             {
-                Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, BackColor = Ui.Surface,
-            };
-            host.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 58));
-            host.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 42));
-            host.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 206));
-
-            // --- Destination card ---
-            var destCard = Ui.CardPanel("Destination", out var destBody);
-            var dg = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 4 };
-            dg.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 92));
-            dg.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            dg.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            dg.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-
-            _folder.Dock = DockStyle.Fill;
-            _folder.TextChanged += (_, _) => UpdateDestPreview();
-            var browse = Ui.IconButton("\uE712", "Browse for folder…", _tt);
-            browse.Click += (_, _) => BrowseFolder();
-            var open = Ui.IconButton("\uE838", "Open the export folder in Explorer", _tt);
-            open.Click += (_, _) => OpenExportFolder();
-
-            _rbFolder.CheckedChanged += (_, _) => UpdateDestPreview();
-            _rbModel.CheckedChanged += (_, _) => UpdateDestPreview();
-            _cbSub.CheckedChanged += (_, _) => { _sub.Enabled = _cbSub.Checked; UpdateDestPreview(); };
-            _sub.Width = 160;
-            _sub.TextChanged += (_, _) => UpdateDestPreview();
-            _tt.SetToolTip(_rbModel, "Each file is saved in the folder of its own model");
-            _tt.SetToolTip(_cbSub, "Adds this folder under the destination, e.g. Export or DXF");
-
-            dg.Controls.Add(_rbFolder, 0, 0);
-            dg.Controls.Add(_folder, 1, 0);
-            dg.Controls.Add(browse, 2, 0);
-            dg.Controls.Add(open, 3, 0);
-            dg.Controls.Add(_rbModel, 0, 1);
-            dg.SetColumnSpan(_rbModel, 4);
-            dg.Controls.Add(_cbSub, 0, 2);
-            dg.Controls.Add(_sub, 1, 2);
-            _sub.Anchor = AnchorStyles.Left;
-            _destPreview.AutoEllipsis = true;
-            _destPreview.AutoSize = false;
-            _destPreview.Dock = DockStyle.Fill;
-            dg.Controls.Add(_destPreview, 0, 3);
-            dg.SetColumnSpan(_destPreview, 4);
-            for (int i = 0; i < 4; i++) dg.RowStyles.Add(new RowStyle(SizeType.Absolute, i == 3 ? 22 : 30));
-            destBody.Controls.Add(dg);
-
-            // --- Formats card ---
-            var fmtCard = Ui.CardPanel("Formats", out var fmtBody);
-            var fg = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 3 };
-            fg.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-            fg.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-            fg.Controls.Add(FormatCheck(_cbPdf, "drawing"), 0, 0);
-            fg.Controls.Add(FormatCheck(_cbStep, "3D model"), 1, 0);
-            fg.Controls.Add(FormatCheck(_cbDxf, "flat pattern"), 0, 1);
-            fg.Controls.Add(FormatCheck(_cbFlat, "flat 3D"), 1, 1);
-            fg.Controls.Add(FormatCheck(_cbList, "xlsx / csv"), 0, 2);
-            _tt.SetToolTip(_cbList, "Write a parts list (columns are set in Settings → Parts list) into the destination");
-            _fmtSummary.Margin = new Padding(2, 7, 0, 0);
-            _fmtSummary.LinkClicked += (_, _) => OpenSettings(1);
-            _tt.SetToolTip(_fmtSummary, "Flat pattern options (DXF / DWG, lines, layers, text) — click to change in Settings");
-            fg.Controls.Add(_fmtSummary, 1, 2);
-            for (int i = 0; i < 3; i++) fg.RowStyles.Add(new RowStyle(SizeType.Absolute, 29));
-            fmtBody.Controls.Add(fg);
-            foreach (var cb in new[] { _cbPdf, _cbDxf, _cbStep, _cbFlat, _cbList })
-                cb.CheckedChanged += (_, _) => { UpdateFormatColumns(); UpdateCounts(); };
-
-            // --- Export card ---
-            var expHost = new Panel { Dock = DockStyle.Fill, Padding = new Padding(10, 10, 6, 6) };
-            _btnExport.Image = Ui.Glyph("\uEDE1", Color.White, 20); _btnExport.TextImageRelation = TextImageRelation.ImageBeforeText;
-            _btnExport.Bounds = new Rectangle(12, 10, 182, 48);
-            _btnExport.Click += (_, _) => { if (_busy) _cancel = true; else RunExport(); };
-            _tt.SetToolTip(_btnExport, "Export the ticked rows (Ctrl+E)");
-            _exportCount.Bounds = new Rectangle(12, 62, 182, 18);
-            _exportCount.AutoSize = false;
-            _exportCount.TextAlign = ContentAlignment.MiddleCenter;
-            var close = Ui.SecondaryButton("Close", 182); close.Bounds = new Rectangle(12, 100, 182, 30);
-            close.Click += (_, _) => Close();
-            expHost.Controls.AddRange(new Control[] { _btnExport, _exportCount, close });
-
-            host.Controls.Add(destCard, 0, 0);
-            host.Controls.Add(fmtCard, 1, 0);
-            host.Controls.Add(expHost, 2, 0);
-            _bottomHost.Controls.Add(host);
+                _s.CurrentPreset = "";
+                return;
+            }
+            var preset = _s.Presets[index];
+            _s = _s.WithPreset(preset);
+            _s.Save();
+            ApplySettingsToUi();
+            if (_data != null)
+            {
+                foreach (DataGridViewRow row in _grid.Rows)
+                {
+                    RefreshFormatCells(row);
+                }
+                UpdateFormatColumns();
+                UpdateCounts();
+            }
+            _stMsg.Text = "Preset \"" + preset.Name + "\" applied.";
         }
 
-        private static Control FormatCheck(CheckBox cb, string hint)
+        private void SyncPresetSilently()
         {
-            var row = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = new Padding(0) };
-            cb.Font = Ui.BodyBold; cb.Margin = new Padding(2, 4, 0, 0);
-            var tag = Ui.Muted(hint); tag.Padding = new Padding(0, 7, 0, 0);
-            row.Controls.Add(cb); row.Controls.Add(tag);
-            return row;
+            int current = string.IsNullOrEmpty(_s.CurrentPreset) ? -1 : _s.Presets.FindIndex(p => p.Name == _s.CurrentPreset);
+            if (current >= 0)
+            {
+                _s.Presets[current].Json = _s.ExportJson();
+            }
         }
+
+        private void SavePresetAs()
+        {
+            UiToSettings();
+            using (var dlg = new PromptDialog("New preset", "Name, e.g. Laser, Customer STEP, Bending shop:", _s.CurrentPreset))
+            {
+                if (dlg.ShowDialog(this) != DialogResult.OK) return;
+                string name = dlg.Value;
+                int existing = _s.Presets.FindIndex(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+                if (existing >= 0 && Guide.Ask(this, "Preset \"" + name + "\" already exists", "Replace it with the current settings?", new[] { "Replace" }) != 0)
+                {
+                    return;
+                }
+                var preset = new Preset { Name = name, Json = _s.ExportJson() };
+                if (existing >= 0) _s.Presets[existing] = preset;
+                else _s.Presets.Add(preset);
+                _s.CurrentPreset = name;
+                _s.Save();
+                FillPresetCombo();
+                _stMsg.Text = "Preset \"" + name + "\" saved.";
+            }
+        }
+
+        private void UpdatePreset()
+        {
+            if (_preset.SelectedIndex < 1) return;
+            UiToSettings();
+            var preset = _s.Presets[_preset.SelectedIndex - 1];
+            preset.Json = _s.ExportJson();
+            _s.Save();
+            _stMsg.Text = "Preset \"" + preset.Name + "\" updated.";
+        }
+
+        private void DeletePreset()
+        {
+            if (_preset.SelectedIndex < 1) return;
+            var preset = _s.Presets[_preset.SelectedIndex - 1];
+            if (Guide.Ask(this, "Delete preset \"" + preset.Name + "\"?", "Your current settings stay as they are.", new[] { "Delete" }) != 0)
+            {
+                return;
+            }
+            _s.Presets.Remove(preset);
+            _s.CurrentPreset = "";
+            _s.Save();
+            FillPresetCombo();
+        }
+
+        private QtyStore _qty;
     }
 }
