@@ -284,7 +284,7 @@ public static class Collector
                 {
                     try
                     {
-                        var p = (Inventor.Property)ps[i];
+                        var p = ps[i];
                         var val = ValueText(p.Value);
                         if (val == null || string.IsNullOrEmpty(p.Name)) continue;
                         into[p.Name] = val;
@@ -297,7 +297,7 @@ public static class Collector
         }
         try
         {
-            var ps = (PropertySet)sets["Inventor User Defined Properties"];
+            var ps = sets["Inventor User Defined Properties"];
             for (int i = 1; i <= ps.Count; i++)
             {
                 try

@@ -47,7 +47,7 @@ namespace InvExport
             Documents docs = app.Documents;
             for (int i = 1; i <= docs.Count; i++)
             {
-                try { _openBefore.Add(((Document)docs.Item[i]).FullFileName); } catch { }
+                try { _openBefore.Add(docs.Item[i].FullFileName); } catch { }
             }
             _silentBefore = app.SilentOperation;
             app.SilentOperation = true;

@@ -24,7 +24,7 @@ public partial class MainForm : Form
         _stMsg.IsLink = false;
         _stLicense.IsLink                     = true;
         _stLicense.LinkBehavior               = LinkBehavior.HoverUnderline;
-        _stLicense.Click += (_, _)            => OpenSettings(6); // License group
+        _stLicense.Click += (_, _)            => OpenSettings(SettingsForm.LicensePageIndex); // License group
 
         var stHelp = new ToolStripStatusLabel("Help (F1)") { IsLink = true, LinkBehavior = LinkBehavior.HoverUnderline };
         stHelp.ToolTipText = "Open the online help";
@@ -47,7 +47,7 @@ public partial class MainForm : Form
                 BeginInvoke(new Action(UpdateLicenseLabel));
         };
         License.Changed += onChanged;
-        License.OpenLicensePage = () => OpenSettings(6);
+        License.OpenLicensePage = () => OpenSettings(SettingsForm.LicensePageIndex);
         FormClosed += (_, _) => License.Changed -= onChanged;
 
         License.RefreshOnlineAsync();
@@ -141,9 +141,7 @@ public partial class MainForm : Form
         if (_busy)
         {
             e.Cancel = true;
-            string[] opts = { "Stop export" };
-            int res = Guide.Ask(this, "Export is running", "Stop after the current file?", opts);
-            if (res == 0) _cancel = true;
+            if (Guide.Ask(this, "Export is running", "Stop after the current file?", new[] { "Stop export" }) == 0) _cancel = true;
             return;
         }
         UiToSettings();

@@ -163,8 +163,8 @@ public partial class MainForm : Form
         catch { return null; }
     }
 
-    private static readonly HashSet<string> CheckCols = new() { "Sel", "PDF", "DXF", "Bend", "STEP", "FLAT" };
-    private static readonly HashSet<string> FixedCols = new() { "Sel", "Type", "File", "Status" };
+    private static readonly HashSet<string> CheckCols = new() { ColSel, ColPdf, ColDxf, ColBend, ColStep, ColFlat };
+    private static readonly HashSet<string> FixedCols = new() { ColSel, ColType, ColFile, ColStatus };
 
     // ---------- events ----------
     private void OnFormShown(object? sender, EventArgs e)

@@ -312,8 +312,7 @@ internal class NameBuilderDialog : Form
         var what = p.IsText ? "\"" + p.Piece + "\"" : PieceName(p.Piece);
         TextRenderer.DrawText(e.Graphics, (e.Index + 1) + ".  " + what, p.IsText ? Ui.Mono : Ui.Body,
             new Rectangle(r.X + 6, r.Y, r.Width - 110, r.Height), Ui.TextMain, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
-        var val = p.IsText ? "text" : (PieceValue(p.Piece) is string v && v.Length > 0 ? v : "(empty)");
-        var tag = val;
+        var tag = p.IsText ? "text" : (PieceValue(p.Piece) is string v && v.Length > 0 ? v : "(empty)");
         if (p.Optional) tag += "  · optional";
         TextRenderer.DrawText(e.Graphics, tag, Ui.Small, new Rectangle(r.Right - 150, r.Y, 146, r.Height),
             Ui.TextMuted, TextFormatFlags.VerticalCenter | TextFormatFlags.Right | TextFormatFlags.EndEllipsis);

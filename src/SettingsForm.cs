@@ -241,11 +241,7 @@ public class SettingsForm : Form
         Header(t, "Tokens");
         var tokens = new Label
         {
-            Text = "{FileName}  {PartNumber}  {Description}  {Revision}  {Material}  {Qty} (x job qty)  {UnitQty}  {Job}  {Date}\n" +
-                   "{Thickness} {ThicknessUnit} (as in the file)  {Thickness_mm}  {Thickness_in}   {Size} {Length} {Width} {FlatUnit}  {Length_mm} …\n" +
-                   "{Prop:<iProperty>}  {Param:<parameter / iPart column>}\n" +
-                   "[ ... ]  optional block: removed if any token inside is empty, e.g. {PartNumber}[_{Thickness}{ThicknessUnit}]\n" +
-                   "\\  creates sub folders, e.g. DXF\\{Material}\\{Thickness}{ThicknessUnit}\\{PartNumber}",
+            Text = Naming.TokenHelp,
             AutoSize = true, ForeColor = Ui.TextMuted,
         };
         Row(t, "", tokens);
