@@ -16,7 +16,7 @@ namespace InvExport
         private readonly CheckBox _ver = new CheckBox {AutoSize = true};
         private readonly CheckBox _poly = new CheckBox {AutoSize = true};
 
-        private static readonly (string Role, string Default, string Hints)[] Targets = {
+        private static readonly (string Role, string Label, string Hints)[] Targets = {
             ("OuterProfileLayer", "Outer profile (cut)", "^IV_OUTER|OUTER|OUTSIDE|CONTOUR|AUSSEN|EXTERN|^OUT|^CUT$|CUT.?OUT"),
             ("InteriorProfilesLayer", "Inner profiles / holes (cut)", "^IV_INTERIOR|INNER|INSIDE|INTERIOR|HOLE|INNEN|^IN$|^IN[_ -]"),
             ("BendLayer", "Bend lines - up", "^IV_BEND$|BEND.?UP|^UP|BEND(?!.*DOWN)"),

@@ -83,9 +83,9 @@ namespace InvExport
             var info = new DxfInfo { File = path };
             var byName = new Dictionary<string, Layer>(StringComparer.OrdinalIgnoreCase);
             string section = "", table = "", entity = null, entLayer = null; Layer curLayer = null; int aci = int.MinValue; string trueColor = null;
-            Layer L(string name) { Layer lay; if (!byName.TryGetValue(name, out lay)) { lay = new Layer { Name = name }; byName[name] = lay; info.Layers.Add(lay); } return lay; }
+            Layer GetOrAddLayer(string name) { Layer lay; if (!byName.TryGetValue(name, out lay)) { lay = new Layer { Name = name }; byName[name] = lay; info.Layers.Add(lay); } return lay; }
             void FlushLayer() { if (curLayer == null) return; if (trueColor != null) curLayer.Rgb = trueColor; else if (aci != int.MinValue) curLayer.Rgb = AciToRgb(Math.Abs(aci)); curLayer = null; aci = int.MinValue; trueColor = null; }
-            void FlushEntity() { if (entity == null) return; var lay = L(string.IsNullOrEmpty(entLayer) ? "0" : entLayer); int c; lay.Entities[entity] = lay.Entities.TryGetValue(entity, out c) ? c + 1 : 1;
+            void FlushEntity() { if (entity == null) return; var lay = GetOrAddLayer(string.IsNullOrEmpty(entLayer) ? "0" : entLayer); int c; lay.Entities[entity] = lay.Entities.TryGetValue(entity, out c) ? c + 1 : 1;
                 if (entity == "LWPOLYLINE" || entity == "POLYLINE") info.UsesPolylines = true; if (entity == "SPLINE") info.UsesSplines = true; if (entity == "TEXT" || entity == "MTEXT") info.HasText = true; entity = null; entLayer = null; }
             for (int k = 0; k + 1 < lines.Length; k += 2)
             {
@@ -104,10 +104,10 @@ namespace InvExport
                 else if (section == "?" && code == "2") section = val;
                 else if (table == "?" && code == "2") table = val;
                 else if (section == "HEADER" && code == "9" && val == "$ACADVER" && k + 3 < lines.Length)
-                    info.AcadVersion = Versions.TryGetValue(lines[k + 3].Trim(), out string vv) ? vv : (info.AcadVersion = "");
+                    info.AcadVersion = Versions.TryGetValue(lines[k + 3].Trim(), out string release) ? release : "";
                 else if (curLayer != null)
                 {
-                    if (code == "2") { var lay = L(val); lay.Rgb = curLayer.Rgb; curLayer = lay; }
+                    if (code == "2") { var lay = GetOrAddLayer(val); lay.Rgb = curLayer.Rgb; curLayer = lay; }
                     else if (code == "62" && int.TryParse(val, out int v)) aci = v;
                     else if (code == "420" && int.TryParse(val, out int rgb)) trueColor = ((rgb >> 16) & 255) + ";" + ((rgb >> 8) & 255) + ";" + (rgb & 255);
                 }

@@ -79,23 +79,23 @@ namespace InvExport
             }
 
             if (f.Step && model != null)
-                Step("STEP",
+                RunFormat("STEP",
                      "Open the model, rebuild it (Ctrl+Shift+Q), save and export again.",
                      () => SaveStep(model, Target(_s.NameStep, r, ".stp")));
 
             if (f.Dxf && model != null)
-                Step(_s.FlatAsDwg ? "DWG" : "DXF",
+                RunFormat(_s.FlatAsDwg ? "DWG" : "DXF",
                      "Open the part, check the flat pattern on the Flat Pattern tab, save and export again.",
                      () => SaveDxf((PartDocument)model, Target(_s.NameDxf, r,
                                    _s.FlatAsDwg ? ".dwg" : ".dxf"), r));
 
             if (f.Flat && model != null)
-                Step("Flat STEP",
+                RunFormat("Flat STEP",
                      "Open the part, check the flat pattern on the Flat Pattern tab, save and export again.",
                      () => SaveFlatStep((PartDocument)model, Target(_s.NameFlatStep, r, ".stp")));
 
             if (f.Pdf)
-                Step("PDF",
+                RunFormat("PDF",
                      "Open the drawing, make sure all views are up to date, save it and export again.",
                      () => SavePdf(r.DrawingPath, Target(_s.NamePdf, r, ".pdf")));
 
@@ -117,7 +117,7 @@ namespace InvExport
                    + errors + " failed (click for details)";
 
             // Runs one format, records the file, logs the failure with a hint and keeps going.
-            void Step(string what, string hint, Func<string> run)
+            void RunFormat(string what, string hint, Func<string> run)
             {
                 try
                 {
@@ -366,7 +366,7 @@ namespace InvExport
                 throw new FriendlyException("Flat pattern has no solid body.",
                     "Open the flat pattern and check it for errors.");
 
-            SurfaceBody part = _app.TransientBRep.Copy(body);
+            SurfaceBody bodyCopy = _app.TransientBRep.Copy(body);
             PartDocument tmp = (PartDocument)_app.Documents.Add(
                 DocumentTypeEnum.kPartDocumentObject,
                 _app.FileManager.GetTemplateFile(
@@ -380,7 +380,7 @@ namespace InvExport
                     .Features.NonParametricBaseFeatures;
                 NonParametricBaseFeatureDefinition def = features.CreateDefinition();
                 ObjectCollection bodies = _app.TransientObjects.CreateObjectCollection();
-                bodies.Add(part);
+                bodies.Add(bodyCopy);
                 def.BRepEntities = bodies;
                 def.OutputType = BaseFeatureOutputTypeEnum.kSolidOutputType;
                 features.AddByDefinition(def);

@@ -14,12 +14,11 @@ public partial class MainForm : Form
     {
         UiToSettings();
         var before = _s.Clone();
-        var nameRow = CurrentRow() ?? _data?.Rows.FirstOrDefault();
-        var rowBefore = _s.Clone();
-        var row = nameRow;
+        var sample = CurrentRow() ?? _data?.Rows.FirstOrDefault();
+        var draft = _s.Clone();
         var tokens = TokenCatalog.Build(_data);
         var selRows = _data?.Rows.Where(r => r.Selected).ToList();
-        using var d = new SettingsForm(rowBefore, row, tokens, selRows);
+        using var d = new SettingsForm(draft, sample, tokens, selRows);
         d.Shown += (_, _) => d.SelectPage(page);
         if (d.ShowDialog(this) != DialogResult.OK || d.Result == null) return;
         _s = d.Result;
@@ -180,7 +179,7 @@ public partial class MainForm : Form
     private bool EnsureSaved(List<PartRow> rows, bool forExport = true)
     {
         // every file a chosen row writes to (model, its own drawing, and
-        // the factory file when this is an IAssemblyFactory output);
+        // the factory file when this is an iPart member);
         // drawings only if we're about to render them
         var files = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var r in rows)
@@ -449,7 +448,7 @@ public partial class MainForm : Form
         // an iPart-table column → edit that cell of the factory
         if (col.StartsWith("ip:")) { EndEditIPartCell(gr, r, e.ColumnIndex, col[3..]); return; }
         if (col == ColQty)
-        { if (NodeOf(gr) is { } q) EndEditQty(gr, q); return; }
+        { if (NodeOf(gr) is { } node) EndEditQty(gr, node); return; }
         if (col != ColPN && col != ColDesc) return;
         string prop = col == ColPN ? "Part Number" : ColDesc;
         string val = Convert.ToString(gr.Cells[e.ColumnIndex].Value)?.Trim() ?? "";

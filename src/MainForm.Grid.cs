@@ -166,7 +166,7 @@ public partial class MainForm : Form
             string.Join("\n\n", problems.Select(p => $"{p.what}: {p.why}\n→ {p.fix}")), null);
     }
 
-    void Grid_DoubleClick(object sender, DataGridViewCellEventArgs e)
+    void Grid_CellDoubleClick(object sender, DataGridViewCellEventArgs e)
     {
         if (e.RowIndex < 0) return;
         var col = _grid.Columns[e.ColumnIndex].Name;
@@ -216,16 +216,16 @@ public partial class MainForm : Form
 
         _dTitle.Text = r.PartNumber;
         _dDesc.Text = r.Get(ColDesc) is { Length: > 0 } d ? d : "<no description>";
-        Row(ColFile, Path.GetFileName(r.ModelPath));
-        Row(ColType, r.TypeText);
-        Row(ColMember, r.MemberName);
-        if (r.IsIPart) Row("Factory", Path.GetFileName(r.FactoryPath) + (r.FactoryRowIndex > 0 ? $"  (row {r.FactoryRowIndex})" : ""));
-        Row(ColMat, r.Get(ColMat));
-        Row("Thickness", r.ThicknessText);
-        Row("Flat size", r.FlatSize is { Length: > 0 } fs ? fs : (r.IsSheetMetal && r.HasFlat == false ? "no flat pattern yet" : ""),
+        AddDetail(ColFile, Path.GetFileName(r.ModelPath));
+        AddDetail(ColType, r.TypeText);
+        AddDetail(ColMember, r.MemberName);
+        if (r.IsIPart) AddDetail("Factory", Path.GetFileName(r.FactoryPath) + (r.FactoryRowIndex > 0 ? $"  (row {r.FactoryRowIndex})" : ""));
+        AddDetail(ColMat, r.Get(ColMat));
+        AddDetail("Thickness", r.ThicknessText);
+        AddDetail("Flat size", r.FlatSize is { Length: > 0 } fs ? fs : (r.IsSheetMetal && r.HasFlat == false ? "no flat pattern yet" : ""),
             r.IsSheetMetal && r.HasFlat == false ? Ui.Warn : null);
-        Row(ColQty, r.Mult > 1 ? $"{r.Qty} × {r.Mult} = {r.TotalQty}" : r.Qty.ToString());
-        Row("Drawing", r.CanPdf ? Path.GetFileName(r.DrawingPath) : "not found", r.CanPdf ? null : Ui.TextMuted);
+        AddDetail(ColQty, r.Mult > 1 ? $"{r.Qty} × {r.Mult} = {r.TotalQty}" : r.Qty.ToString());
+        AddDetail("Drawing", r.CanPdf ? Path.GetFileName(r.DrawingPath) : "not found", r.CanPdf ? null : Ui.TextMuted);
 
         try
         {
@@ -234,7 +234,7 @@ public partial class MainForm : Form
             if (doc is PartDocument pd && r.Kind != RowKind.FactoryRow)
             {
                 double m = pd.ComponentDefinition.MassProperties.Mass;
-                Row("Mass", m.ToString(m < 10 ? "0.###" : "0.#") + " kg");
+                AddDetail("Mass", m.ToString(m < 10 ? "0.###" : "0.#") + " kg");
             }
         }
         catch { }

@@ -54,7 +54,7 @@ namespace InvExport
 
             _grid.ColumnHeaderMouseClick += Grid_HeaderClick;
 
-            _grid.CellDoubleClick += Grid_DoubleClick;
+            _grid.CellDoubleClick += Grid_CellDoubleClick;
             _grid.CellClick += Grid_CellClick;
             _grid.CellMouseClick += (_, e) =>
             {

@@ -303,8 +303,8 @@ public partial class MainForm : Form
         _grid.Columns[ColPN].ReadOnly = _grid.Columns[ColDesc].ReadOnly = _grid.Columns[ColQty].ReadOnly = false;
 
         // Assembly-member column only when needed
-        bool multiAssy = _data.Rows.Any(r => r.MemberName != "");
-        _grid.Columns[ColMember].Visible = multiAssy;
+        bool hasMembers = _data.Rows.Any(r => r.MemberName != "");
+        _grid.Columns[ColMember].Visible = hasMembers;
 
         foreach (string name in _s.HiddenColumns)
             if (_grid.Columns.Contains(name) && !FixedCols.Contains(name))

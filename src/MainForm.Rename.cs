@@ -185,7 +185,7 @@ public partial class MainForm : Form
         _s.Save();
     }
 
-    private void Row(string key, string value, Color? color = null)
+    private void AddDetail(string key, string value, Color? color = null)
     {
         if (string.IsNullOrEmpty(value)) return;
         var caption = Ui.Muted(key);

@@ -31,7 +31,7 @@ public static class Naming
     // [ ... ] removes the whole block if any token inside it is empty.
     private static string Expand(string template, PartRow r)
     {
-        string outer(Match m)
+        string ExpandBlock(Match m)
         {
             bool anyEmpty = false;
             var s = Token.Replace(m.Groups[1].Value, t =>
@@ -42,8 +42,7 @@ public static class Naming
             });
             return anyEmpty ? "" : s;
         }
-        var t1 = Optional.Replace(template, outer);
-        return Token.Replace(t1, t => Resolve(t.Groups[1].Value, r));
+        return Token.Replace(Optional.Replace(template, ExpandBlock), t => Resolve(t.Groups[1].Value, r));
     }
 
     private static string? PathOf(PartRow r, string fmt) => r.OutFiles.TryGetValue(fmt, out var p) ? p : null;

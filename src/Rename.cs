@@ -89,8 +89,8 @@ class RenameDialog : Form
             _file.Enabled = !_sync.Checked;
             if (_sync.Checked) _file.Text = Naming.CleanFileName(_pn.Text.Trim());
         };
-        _pn.TextChanged += (_, _) => { if (_sync.Checked) _file.Text = Naming.CleanFileName(_pn.Text.Trim()); Validate2(); };
-        _file.TextChanged += (_, _) => Validate2();
+        _pn.TextChanged += (_, _) => { if (_sync.Checked) _file.Text = Naming.CleanFileName(_pn.Text.Trim()); ValidateInput(); };
+        _file.TextChanged += (_, _) => ValidateInput();
         _file.Enabled = !_sync.Checked;
 
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 54, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(10) };
@@ -105,10 +105,10 @@ class RenameDialog : Form
         Controls.Add(form);
         Controls.Add(buttons);
 
-        Validate2();
+        ValidateInput();
     }
 
-    private void Validate2()
+    private void ValidateInput()
     {
         string name = _file.Text.Trim();
         string err = "";

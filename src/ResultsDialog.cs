@@ -11,7 +11,7 @@ namespace InvExport
     internal class ResultsDialog : Form
     {
         public ResultsDialog(int ok, int failed, string folder,
-                             List<(PartRow row, string format, string kind, string how)> problems,
+                             List<(PartRow row, string format, string message, string how)> problems,
                              Action<PartRow, bool> open, Action openFolder)
         {
             Text = "Export Expert Tool - result";
@@ -39,9 +39,9 @@ namespace InvExport
             foreach (var pr in problems)
             {
                 var it = list.Items.Add(Path.GetFileName(pr.row.ModelPath) + (pr.row.MemberName != "" ? " [" + pr.row.MemberName + "]" : ""));
-                it.SubItems.Add(pr.format); it.SubItems.Add(pr.kind); it.Tag = pr;
+                it.SubItems.Add(pr.format); it.SubItems.Add(pr.message); it.Tag = pr;
             }
-            (PartRow row, string format, string kind, string how) Selected() =>
+            (PartRow row, string format, string message, string how) Selected() =>
                 list.SelectedItems.Count > 0 ? ((PartRow, string, string, string))list.SelectedItems[0].Tag : default;
             var hint = new Label
             {
@@ -62,7 +62,7 @@ namespace InvExport
             copy.Click += (s, e) =>
             {
                 var sb = new System.Text.StringBuilder();
-                foreach (var pr in problems) sb.AppendLine(Path.GetFileName(pr.row.ModelPath) + "\t" + pr.format + "\t" + pr.kind + "\t" + pr.how);
+                foreach (var pr in problems) sb.AppendLine(Path.GetFileName(pr.row.ModelPath) + "\t" + pr.format + "\t" + pr.message + "\t" + pr.how);
                 try { Clipboard.SetText(sb.ToString()); } catch { }
             };
             list.SelectedIndexChanged += (s, e) =>

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace InvExport;
 
-/// <summary>Errors / settings dialog.</summary>
+/// <summary>Settings dialog.</summary>
 public class SettingsForm : Form
 {
     private readonly Settings _s;
@@ -492,8 +492,8 @@ public class SettingsForm : Form
                                   FillCols(_colList.Count - 1); _colHead.Focus(); _colHead.SelectAll(); });
         B("Remove", () => { int i = SelCol(); if (i >= 0 && _colList.Count > 1)
                             { _colList.RemoveAt(i); FillCols(Math.Min(i, _colList.Count - 1)); } });
-        B("▲", () => Move(-1));
-        B("▼", () => Move(1));
+        B("▲", () => MoveCol(-1));
+        B("▼", () => MoveCol(1));
         // predefined column sets in one menu
         var sets = Ui.SecondaryButton("Load set ▾");
         sets.Height = 28;
@@ -608,7 +608,7 @@ public class SettingsForm : Form
         _colSync = false;
     }
 
-    private void Move(int d)
+    private void MoveCol(int d)
     {
         int i = SelCol();
         int j = i + d;
